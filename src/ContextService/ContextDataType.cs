@@ -11,7 +11,8 @@ namespace ContextService {
     WAKE,
     APPLICATION,
     NOLOCKONPRESENCE,
-    ADAPTIVEDIMMING
+    ADAPTIVEDIMMING,
+    Undefined
   }
 
   /// <summary>

@@ -39,7 +39,7 @@ namespace ContextService
         internal static bool suppressPrivacySwitchEvents;
         private System.ComponentModel.IContainer components = null;
 
-        public static readonly string baseDir = Path.Combine(System.Environment.SystemDirectory, "drivers\\DriverData\\Intel\\ICSS");
+        public static readonly string baseDir = Path.Combine(System.Environment.SystemDirectory, "drivers", "DriverData", "Intel", "ICSS");
         WcfService.RemoteSensing remoteSensing;
 
         internal static bool InModernStandby()
@@ -194,14 +194,14 @@ namespace ContextService
             {
                 logger.Error("Context Service App host endpoint will be stopped");
                 logger.Debug(ce.Message);
-                newServiceHost?.Dispose();
+                ((IDisposable)newServiceHost)?.Dispose();
                 return null;
             }
             catch (Exception e)
             {
                 logger.Error("Generic Exception: Context Service App host endpoint will be stopped");
                 logger.Debug(e.Message);
-                newServiceHost?.Dispose();
+                ((IDisposable)newServiceHost)?.Dispose();
                 return null;
             }
         }
@@ -228,14 +228,14 @@ namespace ContextService
             {
                 logger.Error("CommunicationException: Context Service Helper endpoint will be stopped");
                 logger.Debug(ce.Message);
-                newServiceHost?.Dispose();
+                ((IDisposable)newServiceHost)?.Dispose();
                 return null;
             }
             catch (Exception e)
             {
                 logger.Error("Generic Exception: Context Service Helper endpoint will be stopped");
                 logger.Debug(e.Message);
-                newServiceHost?.Dispose();
+                ((IDisposable)newServiceHost)?.Dispose();
                 return null;
             }
         }

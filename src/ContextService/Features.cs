@@ -18,7 +18,7 @@ namespace ContextService
 
         public AppFeatures appFeatures { get; set; }
 
-        public NoLockOnPresenceFeatures nlopFeatures { get; set; }
+        public NoLockOnPresenceFeatures NLoPFeatures { get; set; }
 
         public AdaptiveDimmingFeatures adaptiveDimmingFeatures { get; set; }
 
@@ -31,7 +31,7 @@ namespace ContextService
             lockFeatures = new LockFeatures();
             wakeFeatures = new WakeFeatures();
             appFeatures = new AppFeatures();
-            nlopFeatures = new NoLockOnPresenceFeatures();
+            NLoPFeatures = new NoLockOnPresenceFeatures();
             adaptiveDimmingFeatures = new AdaptiveDimmingFeatures();
         }
 
@@ -49,7 +49,7 @@ namespace ContextService
                 lockFeatures = (LockFeatures)lockFeatures.Clone(),
                 wakeFeatures = (WakeFeatures)wakeFeatures.Clone(),
                 appFeatures = (AppFeatures)appFeatures.Clone(),
-                nlopFeatures = (NoLockOnPresenceFeatures)nlopFeatures.Clone(),
+                NLoPFeatures = (NoLockOnPresenceFeatures)NLoPFeatures.Clone(),
                 adaptiveDimmingFeatures = (AdaptiveDimmingFeatures)adaptiveDimmingFeatures.Clone(),
             };
 

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Common.Dbg.ContextFramework.API;
 
 namespace ContextService
 {

@@ -25,13 +25,13 @@ namespace ContextService
             // that created it.
             StackFrame stackFrame = new StackFrame(1);
             this.logger = LogManager.GetLogger(stackFrame.GetMethod().DeclaringType.Name);
-            CurrentLoggingLevel = this.logger.Logger.Hierarchy.Root.Level.ToString();
+            CurrentLoggingLevel = ((log4net.Repository.Hierarchy.Logger)this.logger.Logger).Hierarchy.Root.Level.ToString();
         }
         public Logger(string name)
         {
             Initialize();
             this.logger = LogManager.GetLogger(name);
-            CurrentLoggingLevel = this.logger.Logger.Hierarchy.Root.Level.ToString();
+            CurrentLoggingLevel = ((log4net.Repository.Hierarchy.Logger)this.logger.Logger).Hierarchy.Root.Level.ToString();
         }
         private void Initialize()
         {

@@ -5,12 +5,16 @@ namespace ContextService
 {
     using System;
     using com.intel.context;
-    using ContextService.Listeners;
-    using ContextService.WcfService;
+    using global::ContextService.Listeners;
+    using global::ContextService.WcfService;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using com.intel.context.item;
+    using com.intel.context.providers;
+    using com.intel.context.providers.power.request;
+    using com.intel.context.providers.proximity;
     using com.intel.context.providers.voip;
+    using global::ContextService.NoLockOnPresence;
 
     internal class SensingManager
     {
@@ -24,6 +28,26 @@ namespace ContextService
         private bool voipProviderEnabled = false;
         private bool voipListenerEnabled = false;
         private Logger logger;
+
+        /// <summary>
+        /// Held while a feature is turned on or off and while the lock state machine moves.
+        /// </summary>
+        internal static readonly object FeatureLock = new object();
+        internal bool setBrightnessActive = false;
+        private bool awayFeatureEnabled = false;
+        private bool nearFeatureEnabled = false;
+        private bool externalMonitorSensingEnabled = false;
+        private bool humanApproachProviderEnabled = false;
+        private bool hingeProviderEnabled = false;
+        private bool activitySensorsEnabled = false;
+        private bool userInteractionEnabled = false;
+        private bool powerRequestEnabled = false;
+        private HumanPresenceListener humanPresenceListener = new HumanPresenceListener();
+        private HumanApproachListener humanApproachListener = new HumanApproachListener();
+        private BatteryListener batteryListener = new BatteryListener();
+        private DisplayInfoListener displayInfoListener = new DisplayInfoListener();
+        private LidListener lidListener = new LidListener();
+        private HingeListener hingeListener = new HingeListener();
 
         private SensingManager()
         {
@@ -77,6 +101,7 @@ namespace ContextService
                     this.logger.Debug("StartSensing");
                     this.sensing = new Sensing();
                     this.sensing.Start(null,false);
+                    Settings.ApplyFeatures();
                     EnableVoipListenerAndProvider();
                     // Started last, so a failure in Sensing.Start or the VOIP setup leaves no
                     // watcher running; the catch below then logs and returns, leaving sensing set
@@ -94,11 +119,13 @@ namespace ContextService
         internal void OnExitingModernStandby()
         {
             this.logger.Debug("On exiting modern standby");
+            NoLockOnPresenceController.GetInstance().OnExitingModernStandby();
         }
 
         internal void OnEnteringModernStandby()
         {
             this.logger.Debug("On entering modern standby");
+            NoLockOnPresenceController.GetInstance().OnEnteringModernStandby();
         }
         #endregion
 
@@ -284,6 +311,9 @@ namespace ContextService
                 if (this.sensing != null)
                 {
                     DisableVoipListenerAndProvider();
+                    DisableAwayFeature();
+                    DisableNearFeature();
+                    NoLockOnPresenceController.GetInstance().DisableNoLockOnPresence();
 
                     this.sensing.Stop();
                     this.sensing = null;
@@ -312,6 +342,239 @@ namespace ContextService
         internal bool IsLyncProcessRunning()
         {
             return this.lyncProcessRunning;
+        }
+        #endregion
+        #region Features
+
+        internal bool IsAwayFeatureEnabled()
+        {
+            return this.awayFeatureEnabled;
+        }
+
+        internal bool IsNearFeatureEnabled()
+        {
+            return this.nearFeatureEnabled;
+        }
+
+        internal bool IsHumanApproachProviderEnabled()
+        {
+            return this.humanApproachProviderEnabled;
+        }
+
+        /// <summary>
+        /// Walk-away lock: presence readings drive WalkAwayLock through HumanPresenceListener.
+        /// </summary>
+        internal void EnableAwayFeature()
+        {
+            lock (FeatureLock)
+            {
+                if (!this.awayFeatureEnabled && this.sensing != null)
+                {
+                    this.sensing.AddContextTypeListener(ContextType.PROXIMITY, this.humanPresenceListener);
+                    EnableProximityProvider(new ProximityOptions());
+                    this.setBrightnessActive = true;
+                    this.awayFeatureEnabled = true;
+                    UpdateExternalMonitorSensing();
+                    this.logger.Info("Away feature enabled");
+                }
+            }
+        }
+
+        internal void DisableAwayFeature()
+        {
+            lock (FeatureLock)
+            {
+                if (this.awayFeatureEnabled)
+                {
+                    this.sensing?.RemoveContextTypeListener(ContextType.PROXIMITY, this.humanPresenceListener);
+                    DisableProximityProvider();
+                    DisableActivitySensors();
+                    WalkAwayLock.GetInstance().TerminateDimAndLock();
+                    this.awayFeatureEnabled = false;
+                    UpdateExternalMonitorSensing();
+                    this.logger.Info("Away feature disabled");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Wake on approach: approach readings and proximity wake events reach HumanApproachListener;
+        /// the battery decides whether approach sensing runs.
+        /// </summary>
+        internal void EnableNearFeature()
+        {
+            lock (FeatureLock)
+            {
+                if (!this.nearFeatureEnabled && this.sensing != null)
+                {
+                    this.sensing.AddContextTypeListener(ContextType.PROXIMITY, this.humanApproachListener);
+                    EnableProximityProvider(new ProximityOptions());
+                    this.sensing.AddContextTypeListener(ContextType.HUMAN_APPROACH, this.humanApproachListener);
+                    EnableHumanApproachProvider();
+                    this.sensing.AddContextTypeListener(ContextType.BATTERY, this.batteryListener);
+                    this.sensing.EnableSensing(ContextType.BATTERY, new com.intel.context.providers.battery.BatteryOptions());
+                    this.nearFeatureEnabled = true;
+                    UpdateExternalMonitorSensing();
+                    this.logger.Info("Near feature enabled");
+                }
+            }
+        }
+
+        internal void DisableNearFeature()
+        {
+            lock (FeatureLock)
+            {
+                if (this.nearFeatureEnabled)
+                {
+                    this.sensing?.RemoveContextTypeListener(ContextType.BATTERY, this.batteryListener);
+                    this.sensing?.DisableSensing(ContextType.BATTERY);
+                    this.sensing?.RemoveContextTypeListener(ContextType.HUMAN_APPROACH, this.humanApproachListener);
+                    DisableHumanApproachProvider();
+                    this.sensing?.RemoveContextTypeListener(ContextType.PROXIMITY, this.humanApproachListener);
+                    DisableProximityProvider();
+                    this.nearFeatureEnabled = false;
+                    UpdateExternalMonitorSensing();
+                    this.logger.Info("Near feature disabled");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Monitors, lid and hinge are watched while the away or the near feature is on.
+        /// </summary>
+        private void UpdateExternalMonitorSensing()
+        {
+            bool wanted = this.awayFeatureEnabled || this.nearFeatureEnabled;
+            if (wanted && !this.externalMonitorSensingEnabled && this.sensing != null)
+            {
+                this.sensing.AddContextTypeListener(ContextType.DISPLAY_INFORMATION, this.displayInfoListener);
+                this.sensing.EnableSensing(ContextType.DISPLAY_INFORMATION, new ProviderOptions());
+                this.sensing.AddContextTypeListener(ContextType.LID, this.lidListener);
+                this.sensing.EnableSensing(ContextType.LID, null);
+                this.sensing.AddContextTypeListener(ContextType.HINGE, this.hingeListener);
+                this.sensing.EnableSensing(ContextType.HINGE, null);
+                this.hingeProviderEnabled = true;
+                this.externalMonitorSensingEnabled = true;
+            }
+            else if (!wanted && this.externalMonitorSensingEnabled)
+            {
+                this.sensing?.RemoveContextTypeListener(ContextType.DISPLAY_INFORMATION, this.displayInfoListener);
+                this.sensing?.DisableSensing(ContextType.DISPLAY_INFORMATION);
+                this.sensing?.RemoveContextTypeListener(ContextType.LID, this.lidListener);
+                this.sensing?.DisableSensing(ContextType.LID);
+                this.sensing?.RemoveContextTypeListener(ContextType.HINGE, this.hingeListener);
+                DisableHingeProvider();
+                this.externalMonitorSensingEnabled = false;
+            }
+        }
+
+        internal void EnableProximityProvider(ProximityOptions options)
+        {
+            this.sensing.EnableSensing(ContextType.PROXIMITY, options);
+        }
+
+        internal void DisableProximityProvider()
+        {
+            this.sensing?.DisableSensing(ContextType.PROXIMITY);
+        }
+
+        internal void EnableHumanApproachProvider()
+        {
+            if (!this.humanApproachProviderEnabled)
+            {
+                this.sensing.EnableSensing(ContextType.HUMAN_APPROACH, null);
+                this.humanApproachProviderEnabled = true;
+            }
+        }
+
+        internal void DisableHumanApproachProvider()
+        {
+            if (this.humanApproachProviderEnabled)
+            {
+                this.sensing?.DisableSensing(ContextType.HUMAN_APPROACH);
+                this.humanApproachProviderEnabled = false;
+            }
+        }
+
+        internal void DisableHingeProvider()
+        {
+            if (this.hingeProviderEnabled)
+            {
+                this.sensing?.DisableSensing(ContextType.HINGE);
+                this.hingeProviderEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Sends the external monitor event held back until the lid mode was known.
+        /// </summary>
+        internal void DispatchDelayedExtMonitorEvent()
+        {
+            if (SensorStatus.DelayedDisplayInformationItem != null)
+            {
+                SensorStatus.DelayedDisplayInformationItem = null;
+                this.logger.Debug("Dispatching delayed external monitor event");
+                Dispatcher.ServiceDispatcher.Dispatch(EventType.EVENT_EXTERNAL_MONITOR, Dispatcher.ServiceDispatcher.ContextType.DISPLAY_INFORMATION);
+            }
+        }
+
+        /// <summary>
+        /// User input and power requests, watched from the dim until the lock or the return, report
+        /// to sensorListener.
+        /// </summary>
+        internal void EnableActivitySensors()
+        {
+            lock (this.sensorListener)
+            {
+                if (!this.activitySensorsEnabled && this.sensing != null)
+                {
+                    LockFeatures lockFeatures = Settings.features.lockFeatures;
+                    this.userInteractionEnabled = lockFeatures.UserInteraction;
+                    this.powerRequestEnabled = lockFeatures.PowerRequest;
+                    if (this.userInteractionEnabled)
+                    {
+                        this.sensing.AddContextTypeListener(ContextType.USER_INTERACTION, this.sensorListener);
+                        this.sensing.EnableSensing(ContextType.USER_INTERACTION, new ProviderOptions());
+                    }
+                    if (this.powerRequestEnabled)
+                    {
+                        this.sensing.AddContextTypeListener(ContextType.POWER_REQUEST, this.sensorListener);
+                        this.sensing.EnableSensing(ContextType.POWER_REQUEST, new PowerRequestOptions { Categories = lockFeatures.PowerRequestCategories });
+                    }
+                    this.activitySensorsEnabled = true;
+                    this.logger.Debug("Activity sensors enabled");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Also forgets their last states, so a reading of an earlier away period counts no more.
+        /// </summary>
+        internal void DisableActivitySensors()
+        {
+            lock (this.sensorListener)
+            {
+                if (this.activitySensorsEnabled)
+                {
+                    if (this.userInteractionEnabled)
+                    {
+                        this.sensing?.RemoveContextTypeListener(ContextType.USER_INTERACTION, this.sensorListener);
+                        this.sensing?.DisableSensing(ContextType.USER_INTERACTION);
+                    }
+                    if (this.powerRequestEnabled)
+                    {
+                        this.sensing?.RemoveContextTypeListener(ContextType.POWER_REQUEST, this.sensorListener);
+                        this.sensing?.DisableSensing(ContextType.POWER_REQUEST);
+                    }
+                    lock (SensorStatus.sensorStatus)
+                    {
+                        SensorStatus.sensorStatus.Remove(ContextType.USER_INTERACTION);
+                        SensorStatus.sensorStatus.Remove(ContextType.POWER_REQUEST);
+                    }
+                    this.activitySensorsEnabled = false;
+                    this.logger.Debug("Activity sensors disabled");
+                }
+            }
         }
         #endregion
         #region Helpers

@@ -1,4 +1,3 @@
-using Common.Dbg.ContextFramework.API;
 using com.intel.context;
 using com.intel.context.item;
 using com.intel.context.providers.away;
@@ -94,11 +93,11 @@ namespace ContextService
                 }
                 else if (presenceState == PresenceState.Away && walkawaylock.sysLockingState == WalkAwayLock.LockingState.Active)
                 {
-                    logger.Debug("(CheckPresenceStatus)External Monitor status: Feature enabled = " + Features.Settings.features.lockFeatures.ExternalMonitor + " ExM connected : " + externalMonitorConnected + " EnableWithExtMonitor : " + Features.Settings.features.lockFeatures.EnableLockWithExternalMonitor);
+                    logger.Debug("(CheckPresenceStatus)External Monitor status: Feature enabled = " + Settings.features.lockFeatures.ExternalMonitor + " ExM connected : " + externalMonitorConnected + " EnableWithExtMonitor : " + Settings.features.lockFeatures.EnableLockWithExternalMonitor);
                     // Locking goes ahead unless an external monitor is connected, the
                     // external-monitor feature is on, and locking with an external monitor is not
                     // allowed.
-                    if ((!externalMonitorConnected) || (!Features.Settings.features.lockFeatures.ExternalMonitor) || (Features.Settings.features.lockFeatures.ExternalMonitor && Features.Settings.features.lockFeatures.EnableLockWithExternalMonitor))
+                    if ((!externalMonitorConnected) || (!Settings.features.lockFeatures.ExternalMonitor) || (Settings.features.lockFeatures.ExternalMonitor && Settings.features.lockFeatures.EnableLockWithExternalMonitor))
                     {
                         logger.Info("Timers enabled");
                         logger.Debug("Human Presence - False. Scheduling timers");
@@ -134,9 +133,9 @@ namespace ContextService
             lock (lockerForWAL)
             {
                 // Same external-monitor rule as in CheckPresenceStatus.
-                if ((!externalMonitorConnected) || (!Features.Settings.features.lockFeatures.ExternalMonitor) || (Features.Settings.features.lockFeatures.ExternalMonitor && Features.Settings.features.lockFeatures.EnableLockWithExternalMonitor))
+                if ((!externalMonitorConnected) || (!Settings.features.lockFeatures.ExternalMonitor) || (Settings.features.lockFeatures.ExternalMonitor && Settings.features.lockFeatures.EnableLockWithExternalMonitor))
                 {
-                    logger.Debug("(CheckSensorStatus) External Monitor status: Feature enabled = " + Features.Settings.features.lockFeatures.ExternalMonitor + " ExM connected : " + externalMonitorConnected + " EnableWithExtMonitor : " + Features.Settings.features.lockFeatures.EnableLockWithExternalMonitor);
+                    logger.Debug("(CheckSensorStatus) External Monitor status: Feature enabled = " + Settings.features.lockFeatures.ExternalMonitor + " ExM connected : " + externalMonitorConnected + " EnableWithExtMonitor : " + Settings.features.lockFeatures.EnableLockWithExternalMonitor);
                     WalkAwayLock walkawaylock = WalkAwayLock.GetInstance();
 
                     walkawaylock.EvaluateLockAndSleep(EvaluateSystemActive());
@@ -184,7 +183,7 @@ namespace ContextService
         {
             if (externalMonitorConnected)
             {
-                if (Features.Settings.features.wakeFeatures.EnableWakeWithExternalMonitor)
+                if (Settings.features.wakeFeatures.EnableWakeWithExternalMonitor)
                     return true;
                 else
                     return false;

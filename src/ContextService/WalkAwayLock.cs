@@ -1,7 +1,6 @@
 using com.intel.context.commands;
 using System;
 using System.Threading;
-using Common.Dbg.ContextFramework.API;
 using com.intel.context.commands.display;
 using Microsoft.Win32;
 using com.intel.context.item;
@@ -10,7 +9,6 @@ using com.intel.context.providers.away;
 using com.intel.context.providers.device.backlight;
 using ContextService.Listeners;
 using System.Threading.Tasks;
-using ContextService.Features;
 using ContextService.Dispatcher;
 using ContextService.WcfService;
 
@@ -103,11 +101,11 @@ namespace ContextService
                         // NotPresentDimTarget is a percentage of the current brightness. For
                         // example, 80 at 50 gives a target of 40. The cast truncates, so 75 at 33
                         // gives 24.
-                        uint targetBrightness = (uint)(currBrightness * (Features.Settings.features.lockFeatures.NotPresentDimTarget / 100f));
+                        uint targetBrightness = (uint)(currBrightness * (Settings.features.lockFeatures.NotPresentDimTarget / 100f));
 
                         SetBrightnessArguments setBrightnessArgs = new SetBrightnessArguments
                         {
-                            Length = (uint)Features.Settings.features.lockFeatures.DimmingInterval,
+                            Length = (uint)Settings.features.lockFeatures.DimmingInterval,
                             Target = targetBrightness
                         };
 
@@ -193,7 +191,7 @@ namespace ContextService
         {
             try
             {
-                if (Features.Settings.features.lockFeatures.DimScreen)
+                if (Settings.features.lockFeatures.DimScreen)
                 {
                     ScheduleScreenDimming();
                 }
@@ -259,10 +257,10 @@ namespace ContextService
             // started.
             if (DimTimer == null)
             {
-                if(Features.Settings.features.lockFeatures.PreDimInterval > 0) // Otherwise dim immediately
+                if(Settings.features.lockFeatures.PreDimInterval > 0) // Otherwise dim immediately
                 {
                     sysLockingState = LockingState.DimInProgress;
-                    DimTimer = new System.Timers.Timer(Features.Settings.features.lockFeatures.PreDimInterval);
+                    DimTimer = new System.Timers.Timer(Settings.features.lockFeatures.PreDimInterval);
                     logger.Debug("Dim CountDown started: interval = " + DimTimer.Interval);
                     DimTimer.Elapsed += new ElapsedEventHandler(DimTimerEvent);
                     DimTimer.AutoReset = false;
@@ -270,7 +268,7 @@ namespace ContextService
                 }
                 else
                 {
-                    logger.Debug("PreDim Interval: " + Features.Settings.features.lockFeatures.PreDimInterval + " Scheduling dimming immediately");
+                    logger.Debug("PreDim Interval: " + Settings.features.lockFeatures.PreDimInterval + " Scheduling dimming immediately");
                     sysLockingState = LockingState.DimInProgress;
                     // A PreDimInterval of zero or less runs the elapsed handler at once, on the
                     // calling thread.
@@ -292,11 +290,11 @@ namespace ContextService
             {
                 if (LockTimer == null)
                 {
-                    if(Features.Settings.features.lockFeatures.LockAfterDimInterval > 0) // Otherwise lock immediately
+                    if(Settings.features.lockFeatures.LockAfterDimInterval > 0) // Otherwise lock immediately
                     {
                         // For example, a PreDimInterval of 5000 and a LockAfterDimInterval of
                         // 10000 give a lock at 15000 ms after going away.
-                        LockTimer = new System.Timers.Timer(Features.Settings.features.lockFeatures.LockAfterDimInterval + Features.Settings.features.lockFeatures.PreDimInterval);
+                        LockTimer = new System.Timers.Timer(Settings.features.lockFeatures.LockAfterDimInterval + Settings.features.lockFeatures.PreDimInterval);
                         logger.Debug("LockDown started: interval = " + LockTimer.Interval);
                         LockTimer.Elapsed += new ElapsedEventHandler(LockTimerEvent);
                         LockTimer.AutoReset = false;
@@ -304,7 +302,7 @@ namespace ContextService
                     }
                     else
                     {
-                        logger.Debug("LockAfterDimInterval Interval: " + Features.Settings.features.lockFeatures.LockAfterDimInterval + " Scheduling locking immediately");
+                        logger.Debug("LockAfterDimInterval Interval: " + Settings.features.lockFeatures.LockAfterDimInterval + " Scheduling locking immediately");
                         // This locks synchronously on the caller's thread. The state must already
                         // be LockInProgress or LockAndSleep will terminate instead.
                         LockTimerEvent(null,null);
@@ -334,7 +332,7 @@ namespace ContextService
                 logger.Info("ScheduleWaitTimer");
                 // During WaitTime, CheckPresenceStatus does not schedule new timers. The wait ends
                 // here and presence is evaluated again.
-                WaitTimer = new System.Timers.Timer(Features.Settings.features.lockFeatures.WaitInterval);
+                WaitTimer = new System.Timers.Timer(Settings.features.lockFeatures.WaitInterval);
                 WaitTimer.Elapsed += new ElapsedEventHandler(WaitTimerEvent);
                 WaitTimer.AutoReset = false;
                 WaitTimer.Start();
@@ -475,7 +473,7 @@ namespace ContextService
                     Reset();
                     sysLockingState = LockingState.Locked;
                     PlaySoundOnLock(Settings.features.lockFeatures.PlaySoundOnLock);
-                    ServiceDispatcher.Dispatch(EventType.EVENT_WAL, ContextType.AWAY);
+                    ServiceDispatcher.Dispatch(EventType.EVENT_WAL, ServiceDispatcher.ContextType.AWAY);
 
                     if (Settings.features.lockFeatures.DisplayOffAfterLock)
                     {

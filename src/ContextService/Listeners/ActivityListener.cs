@@ -9,6 +9,7 @@ namespace ContextService.Listeners {
   internal class ActivityListener : IContextListener {
     public void onSuccess(Item item) {
       logger.Debug("ActivityListener onSuccess item", item);
+      SensorStatus.CheckSensorStatus(item);
     }
 
     public void onError(ContextError error) {

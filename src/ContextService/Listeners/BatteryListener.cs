@@ -3,7 +3,6 @@ using com.intel.context.error;
 using com.intel.context.item;
 using com.intel.context.listeners;
 using com.intel.context.providers.battery;
-using MessageBus;
 using System;
 
 namespace ContextService.Listeners

@@ -45,7 +45,7 @@ namespace ContextService.Listeners
                                 Thread.Sleep(500);
                             }
                             
-                            ServiceDispatcher.Dispatch(EventType.EVENT_EXTERNAL_MONITOR, ContextType.DISPLAY_INFORMATION);
+                            ServiceDispatcher.Dispatch(EventType.EVENT_EXTERNAL_MONITOR, ServiceDispatcher.ContextType.DISPLAY_INFORMATION);
                         }
                         else
                         {

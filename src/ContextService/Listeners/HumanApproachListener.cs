@@ -4,7 +4,6 @@ using com.intel.context.item;
 using com.intel.context.listeners;
 using com.intel.context.providers.humanapproach;
 using com.intel.context.providers.proximity;
-using MessageBus;
 
 namespace ContextService.Listeners
 {
@@ -31,7 +30,7 @@ namespace ContextService.Listeners
                 if (((HumanApproachItem)item).HumanApproach.isHumanDetected)
                 {
                     logger.Info("Human detected", null);
-                    ServiceDispatcher.Dispatch(EventType.EVENT_WOA, ContextType.NEAR);
+                    ServiceDispatcher.Dispatch(EventType.EVENT_WOA, ServiceDispatcher.ContextType.NEAR);
                 }
             }
             else
@@ -60,7 +59,7 @@ namespace ContextService.Listeners
                 if ((proximityItem != null && proximityItem.Proximity.WakeEvent) )
                 {
                     logger.Info("Proximity wake detected", null);
-                    ServiceDispatcher.Dispatch(EventType.EVENT_WOA, ContextType.NEAR);
+                    ServiceDispatcher.Dispatch(EventType.EVENT_WOA, ServiceDispatcher.ContextType.NEAR);
                 }
             }
         }

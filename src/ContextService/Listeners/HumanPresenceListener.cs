@@ -3,7 +3,6 @@ using com.intel.context.error;
 using com.intel.context.item;
 using com.intel.context.listeners;
 using com.intel.context.providers.proximity;
-using MessageBus;
 using System;
 
 namespace ContextService.Listeners
@@ -48,7 +47,7 @@ namespace ContextService.Listeners
                 // always runs.
                 if (!ContextService.InModernStandby()) //The client services take care of the proximity event in standby
                 {
-                    ServiceDispatcher.Dispatch(proximityItem.Proximity, ContextType.PROXIMITY);
+                    ServiceDispatcher.Dispatch(proximityItem.Proximity, ServiceDispatcher.ContextType.PROXIMITY);
                 }
                 SensorStatus.CheckPresenceStatus(item);
             }

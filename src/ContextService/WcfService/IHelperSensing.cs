@@ -31,5 +31,29 @@ namespace ContextService.WcfService {
 
     [OperationContract(IsOneWay = false)]
     void StopProvider(string ContextTypeUrn);
+
+    /// <summary>
+    /// Runs a command that takes no arguments, such as playing a sound, and says whether it ran.
+    /// </summary>
+    [OperationContract(IsOneWay = false)]
+    bool SendCommand(string commandUrn);
+
+    /// <summary>
+    /// Runs an enabled command with JSON arguments and answers its JSON result.
+    /// </summary>
+    [OperationContract(IsOneWay = false, Name = "SendCommandWithArguments")]
+    object SendCommand(string commandUrn, string arguments);
+
+    [OperationContract(IsOneWay = false)]
+    void EnableCommand(string commandUrn, string commandOptions);
+
+    [OperationContract(IsOneWay = false)]
+    void DisableCommand(string commandUrn);
+
+    /// <summary>
+    /// Locks the session (true) or puts the user's session to standby (false).
+    /// </summary>
+    [OperationContract(IsOneWay = true)]
+    void DoUserStandbyOrLock(bool lockSession);
   }
 }

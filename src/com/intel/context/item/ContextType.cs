@@ -2,6 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using com.intel.context.providers.battery;
+using com.intel.context.providers.customwin7;
+using com.intel.context.providers.device.backlight;
+using com.intel.context.providers.displayInformation;
+using com.intel.context.providers.hinge;
+using com.intel.context.providers.humanapproach;
+using com.intel.context.providers.lid;
+using com.intel.context.providers.power.request;
+using com.intel.context.providers.proximity;
+using com.intel.context.providers.user.interaction;
 using com.intel.context.providers.voip;
 
 namespace com.intel.context.item
@@ -28,6 +38,130 @@ namespace com.intel.context.item
             ItemClass = typeof(VOIPItem),
             OptionsClass = typeof(VOIPOptions),
             ProviderClass = typeof(VOIPProvider)
+        };
+
+        /// <summary>
+        /// Returns Proximity item type
+        /// </summary>
+        public static ContextType PROXIMITY = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:proximity",
+            ShortName = "Proximity",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(ProximityItem),
+            OptionsClass = typeof(ProximityOptions),
+            ProviderClass = typeof(ProximityProvider)
+        };
+
+        /// <summary>
+        /// Returns Battery item type
+        /// </summary>
+        public static ContextType BATTERY = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:battery",
+            ShortName = "Battery",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(Battery),
+            OptionsClass = typeof(BatteryOptions),
+            ProviderClass = typeof(BatteryProvider)
+        };
+
+        /// <summary>
+        /// Returns DeviceBacklight item type
+        /// </summary>
+        public static ContextType DEVICE_BACKLIGHT = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:backlight",
+            ShortName = "DeviceBacklight",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(DeviceBacklightItem),
+            OptionsClass = typeof(DeviceBacklightOptions),
+            ProviderClass = typeof(DeviceBacklightProvider)
+        };
+
+        /// <summary>
+        /// Returns DisplayInformation item type
+        /// </summary>
+        public static ContextType DISPLAY_INFORMATION = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:displayinformation",
+            ShortName = "DisplayInformation",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(DisplayInformationItem),
+            ProviderClass = typeof(DisplayInformationProvider)
+        };
+
+        /// <summary>
+        /// Returns Lid item type
+        /// </summary>
+        public static ContextType LID = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:lid",
+            ShortName = "Lid",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(LidItem),
+            OptionsClass = typeof(CustomSensorWin7Options),
+            ProviderClass = typeof(LidProvider)
+        };
+
+        /// <summary>
+        /// Returns Hinge item type
+        /// </summary>
+        public static ContextType HINGE = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:hinge",
+            ShortName = "Hinge",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(HingeItem),
+            OptionsClass = typeof(CustomSensorWin7Options),
+            ProviderClass = typeof(HingeProvider)
+        };
+
+        /// <summary>
+        /// Returns HumanApproach item type
+        /// </summary>
+        public static ContextType HUMAN_APPROACH = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:humanapproach",
+            ShortName = "HumanApproach",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(HumanApproachItem),
+            OptionsClass = typeof(CustomSensorWin7Options),
+            ProviderClass = typeof(HumanApproachProvider)
+        };
+
+        /// <summary>
+        /// Returns UserInteraction item type
+        /// </summary>
+        public static ContextType USER_INTERACTION = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:user:interaction",
+            ShortName = "UserInteraction",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(UserInteractionItem),
+            ProviderClass = typeof(UserInteractionProvider)
+        };
+
+        /// <summary>
+        /// Returns PowerRequest item type
+        /// </summary>
+        public static ContextType POWER_REQUEST = new ContextType()
+        {
+            Identifier = "urn:x-intel:context:type:device:powerrequest",
+            ShortName = "PowerRequest",
+            IsStateItem = true,
+            IsCloudItem = false,
+            ItemClass = typeof(PowerRequestItem),
+            OptionsClass = typeof(PowerRequestOptions),
+            ProviderClass = typeof(PowerRequestProvider)
         };
 
         /// <summary>

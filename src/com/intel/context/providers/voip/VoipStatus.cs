@@ -37,6 +37,7 @@ namespace com.intel.context.providers.voip {
     SignedIn,
     SigningOut,
     ShuttingDown,
-    Initializing
+    Initializing,
+    InProgress
   }
 }

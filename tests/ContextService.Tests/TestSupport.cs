@@ -26,9 +26,16 @@ namespace ContextService.Tests
             Directory.CreateDirectory(Path.Combine(Host, "wmi"));
             Directory.CreateDirectory(Path.Combine(Host, "sensors"));
             Environment.SetEnvironmentVariable("STANDIN_HOST_DIR", Host);
-            // The no lock on presence controller keeps the Sensing it is first created with.
+            // Every feature off, and the no lock on presence controller (which keeps the Sensing it
+            // is first created with, and its flags after a proximity error) back to off.
+            Settings.features = new Features();
+            Settings.features.lockFeatures.WALEnabled = false;
+            Settings.features.wakeFeatures.WOAEnabled = false;
+            Settings.features.NLoPFeatures.NLoPEnabled = false;
             SensingManager.GetInstance().StartSensing();
-            NoLockOnPresenceController.GetInstance();
+            NoLockOnPresenceController noLockOnPresence = NoLockOnPresenceController.GetInstance();
+            noLockOnPresence.featureEnabled = true;
+            noLockOnPresence.DisableNoLockOnPresence();
             SensingManager.GetInstance().StopSensing();
             RemoteSensing.WALawayContextListenerCallback = null;
             RemoteSensing.WOAnearContextListenerCallback = null;
@@ -91,6 +98,7 @@ namespace ContextService.Tests
         public virtual void Dispose()
         {
             SensingManager.GetInstance().StopSensing();
+            Thread.Sleep(100);
             WalkAwayLock.GetInstance().Reset();
             Directory.Delete(Host, true);
         }

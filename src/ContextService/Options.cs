@@ -7,6 +7,7 @@ namespace ContextService
     internal class Options
     {
         private Logger logger = new Logger();
+        private static bool approachOffForExternalMonitor = false;
 
         /// <summary>
         /// A dim or lock under way is called off when an external monitor now forbids locking.
@@ -26,7 +27,8 @@ namespace ContextService
         }
 
         /// <summary>
-        /// Approach sensing runs only while waking is allowed with the monitors attached.
+        /// Approach sensing is turned off while an external monitor forbids waking, and back on
+        /// when it no longer does; what turned it off for other reasons stays as it is.
         /// </summary>
         internal void ApplyExternalMonitorOptionsForWake()
         {
@@ -37,12 +39,17 @@ namespace ContextService
             }
             if (!SensorStatus.ExternalMonitorWakeEnabled())
             {
-                logger.Debug("External monitor connected, human approach disabled");
-                sensingManager.DisableHumanApproachProvider();
+                if (sensingManager.IsHumanApproachProviderEnabled())
+                {
+                    logger.Debug("External monitor connected, human approach disabled");
+                    sensingManager.DisableHumanApproachProvider();
+                    approachOffForExternalMonitor = true;
+                }
             }
-            else
+            else if (approachOffForExternalMonitor)
             {
                 sensingManager.EnableHumanApproachProvider();
+                approachOffForExternalMonitor = false;
             }
         }
     }

@@ -254,6 +254,18 @@ namespace System.Management
 
         private void Poll(object state)
         {
+            try
+            {
+                PollOnce();
+            }
+            catch (Exception)
+            {
+                // A file being written, or a process gone while it was read: looked at again next time.
+            }
+        }
+
+        private void PollOnce()
+        {
             if (_eventClass != null)
             {
                 List<ManagementObject> events = HostClasses.Instances(_eventClass);

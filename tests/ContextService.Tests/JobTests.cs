@@ -27,9 +27,19 @@ namespace ContextService.Tests
             HelperSensing.CallbackHelperHandle = helper;
         }
 
+        /// <summary>
+        /// -1 while the stand-in is writing the file.
+        /// </summary>
         private int Brightness()
         {
-            return (int)Newtonsoft.Json.Linq.JArray.Parse(ReadHost("wmi/WmiMonitorBrightness.json"))[0]["CurrentBrightness"];
+            try
+            {
+                return (int)Newtonsoft.Json.Linq.JArray.Parse(ReadHost("wmi/WmiMonitorBrightness.json"))[0]["CurrentBrightness"];
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                return -1;
+            }
         }
 
         private void StartAway(int lockAfterDimInterval)
@@ -126,7 +136,7 @@ namespace ContextService.Tests
         public void PresenceHoldsADisplayPowerRequestUntilAbsence()
         {
             WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\nSENSOR_DATA_TYPE_PRESENCE_FUSION=1\n");
-            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":2,\"EstimatedRunTime\":71582788}]");
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":6,\"EstimatedRunTime\":71582788}]");
             SensingManager.GetInstance().StartSensing();
             UseSettings(f =>
             {
@@ -142,8 +152,8 @@ namespace ContextService.Tests
         [Fact]
         public void LowBatteryClearsThePowerRequestWhenNotAllowedOnBattery()
         {
-            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\nSENSOR_DATA_TYPE_PRESENCE_FUSION=1\n");
-            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":2,\"EstimatedRunTime\":71582788}]");
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=false\n");
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":6,\"EstimatedRunTime\":71582788}]");
             SensingManager.GetInstance().StartSensing();
             UseSettings(f =>
             {
@@ -151,6 +161,9 @@ namespace ContextService.Tests
                 f.wakeFeatures.WOAEnabled = false;
                 f.NLoPFeatures.EnableOnBattery = false;
             });
+            // Presence comes after the first battery reading, as a change of the sensor.
+            Thread.Sleep(300);
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\n");
             WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:create"));
             WriteWmi("Win32_Battery", "[{\"BatteryStatus\":1,\"EstimatedRunTime\":120}]");
             WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:clear"));
@@ -160,11 +173,13 @@ namespace ContextService.Tests
         public void ExternalMonitorEventWaitsForAValidLidMode()
         {
             WriteSensor("Lid", "SENSOR_DATA_TYPE_LID_MODE=5\n");
+            WriteSensor("Hinge", "SENSOR_DATA_TYPE_HINGE_ANGLE=30\n");
             WriteWmi("WmiMonitorBasicDisplayParams", "[{\"Active\":true},{\"Active\":true}]");
             SensingManager.GetInstance().StartSensing();
             UseSettings(f =>
             {
                 f.lockFeatures.ValidLidModeList.Add(1);
+                f.lockFeatures.ValidHingeAngleRangeList.Add(new System.Collections.Generic.List<int> { 90, 180 });
                 f.wakeFeatures.WOAEnabled = false;
                 f.NLoPFeatures.NLoPEnabled = false;
             });
@@ -187,6 +202,7 @@ namespace ContextService.Tests
             WaitUntil(() => helper.Called("StopProvider " + ContextType.VOIP.Identifier), 15000);
             WaitUntil(() => helper.Called("StartProvider " + ContextType.VOIP.Identifier));
             lync.Kill();
+            lync.WaitForExit();
             WaitUntil(() => ReadHost("wmi/Win32_PowerSettingDataIndex.json").Contains(PowerSettings.GUID_DTT_USER_IN_CALL.ToString()), 15000);
         }
 
@@ -194,7 +210,7 @@ namespace ContextService.Tests
         public void StandbyAfterTheFirstNotificationClearsThePowerRequest()
         {
             WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\n");
-            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":2,\"EstimatedRunTime\":71582788}]");
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":6,\"EstimatedRunTime\":71582788}]");
             SensingManager.GetInstance().StartSensing();
             UseSettings(f =>
             {
@@ -251,15 +267,18 @@ namespace ContextService.Tests
         {
             RemoteSensing.ApplicationContextListenerCallback = client;
             ContextService.processManager.GetInitialDttStatus();
+            Process dtt = null;
             try
             {
                 Assert.Equal(((int)ErrorType.DttUnavailable).ToString(), client.Events.Single());
-                StartProcess(Processes.ProcessManager.DttProcessName).Dispose();
+                dtt = StartProcess(Processes.ProcessManager.DttProcessName);
                 WaitUntil(() => client.Events.Contains(((int)EventType.EVENT_DTT_STARTED).ToString()), 15000);
             }
             finally
             {
                 ContextService.processManager.DttWatcherStop();
+                dtt?.Kill();
+                dtt?.WaitForExit();
             }
         }
     }

@@ -43,6 +43,8 @@ namespace ContextService.Tests
             RemoteSensing.AdaptiveDimmingContextListenerCallback = null;
             RemoteSensing.ApplicationContextListenerCallback = null;
             HelperSensing.CallbackHelperHandle = null;
+            ContextService.processManager.serviceExiting = false;
+            WalkAwayLock.GetInstance().RestoreBrightness();
             WalkAwayLock.GetInstance().Reset();
             lock (SensorStatus.sensorStatus)
             {

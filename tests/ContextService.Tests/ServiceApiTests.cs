@@ -114,6 +114,31 @@ namespace ContextService.Tests
         }
 
         [Fact]
+        public void HelperConnectionStartsVoipUnlessRunningUntilItsChannelCloses()
+        {
+            var helperSensing = new HelperSensing();
+            var helper = new HelperChannel();
+            using (new OperationContextScope(new OperationContext(helper)))
+            {
+                helperSensing.ConnectToService();
+            }
+            Assert.Same(helper, HelperSensing.CallbackHelperHandle);
+            Assert.False(helper.AllowOutputBatching);
+            Assert.True(helper.Called("StartProvider " + ContextType.VOIP.Identifier));
+
+            SensingManager.GetInstance().EnableVoipProvider();
+            var second = new HelperChannel();
+            using (new OperationContextScope(new OperationContext(second)))
+            {
+                helperSensing.ConnectToService();
+            }
+            Assert.False(second.Called("StartProvider"));
+            second.Close();
+            Assert.Null(HelperSensing.CallbackHelperHandle);
+            SensingManager.GetInstance().DisableVoipProvider();
+        }
+
+        [Fact]
         public void HelperErrorsReachTheLockClient()
         {
             UseSettings(f => { });
@@ -126,9 +151,6 @@ namespace ContextService.Tests
             Assert.Equal(new[] { "Helper lost its session", "Error in connecting to the service from helper process" },
                 client.Errors.Select(error => (string)JObject.Parse(error.Value)["Description"]));
 
-            HelperSensing.CallbackHelperHandle = new RecordingHelper();
-            Call(helperSensing, "Channel_Faulted", this, EventArgs.Empty);
-            Assert.Null(HelperSensing.CallbackHelperHandle);
         }
 
         [Fact]

@@ -140,6 +140,23 @@ namespace ContextService.Tests
         }
 
         [Fact]
+        public void GetItemDoesNotHideAChangeFromSubscribedListeners()
+        {
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":1,\"EstimatedRunTime\":50}]");
+            var sensing = new Sensing();
+            var subscribed = new RecordingListener();
+            sensing.AddContextTypeListener(ContextType.BATTERY, subscribed);
+            sensing.EnableSensing(ContextType.BATTERY, new BatteryOptions { ReportInterval = 300 });
+            WaitUntil(() => subscribed.Items.Count == 1);
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":1,\"EstimatedRunTime\":20}]");
+            sensing.GetItem(ContextType.BATTERY, new RecordingListener(), null);
+            WaitUntil(() => subscribed.Items.Count == 2, 2000);
+            sensing.DisableSensing(ContextType.BATTERY);
+            sensing.RemoveContextTypeListener(ContextType.BATTERY, subscribed);
+            Assert.Equal(20, ((Battery)subscribed.Items[1]).battery.RemainingDischargeTimeTotalMinutes);
+        }
+
+        [Fact]
         public void SetBrightnessMovesTheBacklightToTarget()
         {
             WriteWmi("WmiMonitorBrightness", "[{\"InstanceName\":\"DISPLAY1\",\"CurrentBrightness\":80}]");

@@ -71,31 +71,36 @@ namespace com.intel.context.providers
         private void Report(IContextListener listener, IProviderOptions options, bool onChangeOnly)
         {
             Item item = null;
-            string reading;
+            string error = null;
             try
             {
                 item = Read(options);
-                if (item != null)
-                {
-                    item.ContextType = Type;
-                }
-                reading = item == null ? "" : JsonConvert.SerializeObject(item, new JsonSerializerSettings { ContractResolver = new NoTimeResolver() });
             }
             catch (Exception e)
             {
-                reading = "error: " + e.Message;
+                error = e.Message;
+            }
+            if (item != null)
+            {
+                item.ContextType = Type;
             }
 
-            // An error, like a reading, is reported again only once it has changed.
-            if (onChangeOnly && reading == _lastReading)
+            // An error, like a reading, is reported again only once it has changed; a single
+            // reading for Get leaves the polling's last reading as it is.
+            if (onChangeOnly)
             {
-                return;
+                string reading = error != null ? "error: " + error
+                    : item == null ? "" : JsonConvert.SerializeObject(item, new JsonSerializerSettings { ContractResolver = new NoTimeResolver() });
+                if (reading == _lastReading)
+                {
+                    return;
+                }
+                _lastReading = reading;
             }
-            _lastReading = reading;
 
-            if (reading.StartsWith("error: "))
+            if (error != null)
             {
-                listener.onError(new ContextError { ContextType = Type, Code = ErrorCode.PROVIDER_ERROR, Message = reading.Substring(7) });
+                listener.onError(new ContextError { ContextType = Type, Code = ErrorCode.PROVIDER_ERROR, Message = error });
             }
             else if (item == null)
             {

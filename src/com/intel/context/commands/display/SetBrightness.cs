@@ -43,21 +43,20 @@ namespace com.intel.context.commands.display
             return Task.Run<object>(() =>
             {
                 int start = DeviceBacklightProvider.ReadBrightness();
-                int steps = (int)(args.Length / StepMilliseconds);
-                for (int step = 1; step < steps; step++)
+                // The last step lands on the target; a length under one step sets it at once.
+                int steps = Math.Max(1, (int)(args.Length / StepMilliseconds));
+                for (int step = 1; step <= steps; step++)
                 {
                     if (generation != _generation)
                     {
                         return new SetBrightnessResult { cancellationReason = "Superseded" };
                     }
                     DeviceBacklightProvider.WriteBrightness((byte)(start + ((int)args.Target - start) * step / steps));
-                    Thread.Sleep(StepMilliseconds);
+                    if (step < steps)
+                    {
+                        Thread.Sleep(StepMilliseconds);
+                    }
                 }
-                if (generation != _generation)
-                {
-                    return new SetBrightnessResult { cancellationReason = "Superseded" };
-                }
-                DeviceBacklightProvider.WriteBrightness((byte)args.Target);
                 return new SetBrightnessResult { cancellationReason = "None" };
             });
         }

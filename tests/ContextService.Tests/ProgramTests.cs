@@ -19,6 +19,15 @@ namespace ContextService.Tests
             return Process.Start(start);
         }
 
+        /// <summary>
+        /// Runs the command where /proc/cpuinfo names the given processor (a private mount namespace).
+        /// </summary>
+        private Process RunOn(string processor, string command)
+        {
+            File.WriteAllText(Path.Combine(Host, "cpuinfo"), "model name\t: " + processor + "\n");
+            return Run("exec unshare -m sh -c 'mount --bind cpuinfo /proc/cpuinfo && exec " + command + "'");
+        }
+
         private string Log(string file)
         {
             return File.Exists(file) ? File.ReadAllText(file) : "";
@@ -30,7 +39,7 @@ namespace ContextService.Tests
             WriteWmi("Win32_Service", "[{\"Name\":\"IntelContextService\",\"PathName\":\"\\\"" + Exe + "\\\"\"}]");
             string icss = Path.Combine(Host, "drivers", "DriverData", "Intel", "ICSS");
             string log = Path.Combine(icss, "logs", "ContextService.log");
-            Process service = Run("exec mono-service --no-daemon -l:service.lock -d:" + Host + " " + Exe);
+            Process service = RunOn("Intel(R) Core(TM) i7-1185G7", "mono-service --no-daemon -l:service.lock -d:" + Host + " " + Exe);
             try
             {
                 WaitUntil(() => Log(log).Contains("Context Service Started"), 30000);
@@ -52,10 +61,9 @@ namespace ContextService.Tests
         [Fact]
         public void OtherProcessorRefusesToRun()
         {
-            File.WriteAllText(Path.Combine(Host, "cpuinfo"), "model name\t: AMD Ryzen 7 PRO\n");
             string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "ContextService.log");
             int before = Log(log).Length;
-            Process program = Run("unshare -m sh -c 'mount --bind cpuinfo /proc/cpuinfo && exec mono " + Exe + "'");
+            Process program = RunOn("AMD Ryzen 7 PRO", "mono " + Exe);
             Assert.True(program.WaitForExit(60000));
 
             string written = Log(log).Substring(before);

@@ -96,6 +96,12 @@ namespace ContextService
                 SecurityIdentifier systemSid =
                     new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
 
+                // Turns off inheritance from the parent and keeps the inherited rules as explicit
+                // ones, read back so that the Users rules among them can be removed below.
+                dSecurity.SetAccessRuleProtection(true, true);
+                dInfo.SetAccessControl(dSecurity);
+                dSecurity = dInfo.GetAccessControl();
+
                 AuthorizationRuleCollection authorizationRuleCollection =
                         dSecurity.GetAccessRules(true, true, typeof(NTAccount));
 
@@ -123,10 +129,6 @@ namespace ContextService
                 // to the directory itself.
                 dSecurity.AddAccessRule(new FileSystemAccessRule("BUILTIN\\Users",
                     FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
-
-                // Turns off inheritance from the parent and keeps the inherited rules as explicit
-                // ones.
-                dSecurity.SetAccessRuleProtection(true, true);
 
                 // Apply new rules
                 if (modified)

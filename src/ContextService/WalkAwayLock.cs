@@ -93,6 +93,11 @@ namespace ContextService
                     if (!currentlyDimmed)
                     {
                         DeviceBacklightItem item = await GetBrightness();
+                        // A return while the reading was awaited has aborted the dim.
+                        if (sysLockingState != LockingState.DimInProgress && sysLockingState != LockingState.LockInProgress)
+                        {
+                            return;
+                        }
                         currBrightness = item.DeviceBacklight.DeviceDisplayBrightnessIndex;
                         logger.Info("Current Brightness before dimming: " + currBrightness);
 
@@ -346,7 +351,12 @@ namespace ContextService
         private void LockTimerEvent(Object sender, ElapsedEventArgs e)
         {
             logger.Info("Lock Time out. Start Locking! ");
-            LockAndSleep();
+            // Under the feature lock, so a return seen at the same time either aborts the lock
+            // first or comes after it.
+            lock (SensingManager.FeatureLock)
+            {
+                LockAndSleep();
+            }
         }
 
         /// <summary>
@@ -487,8 +497,9 @@ namespace ContextService
                         else
                         {
                             logger.Error("Error displaying off");
-                            // If the display could not be switched off, the display timeout is
-                            // reset anyway and the session is not locked.
+                            // If the display could not be switched off, the session is locked
+                            // anyway and the display timeout is reset.
+                            HelperSensing.CallbackHelperHandle?.DoUserStandbyOrLock(true);
                             OnDisplayTimerElapsed(null, null);
                         }
                     }

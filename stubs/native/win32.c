@@ -2,7 +2,8 @@
  * powrprof). Built as lib<dll>.so next to ContextService.exe. It works from and records into the
  * folder named by STANDIN_HOST_DIR:
  *   input           its modification time is the time of the last user input
- *   display         written "off" when the display is switched off, "on" when it is turned on
+ *   display         written "off" when the display is switched off, "on" when it is turned on;
+ *                   switching fails when it cannot be written
  *   session         present while a user is logged on at the console
  *   processes.log   one line per process started in the user's session
  *   power_requests  one "TYPE program" line per power request held (TYPE: DISPLAY, SYSTEM,
@@ -27,7 +28,7 @@ static const char *host_path(const char *name, char *buffer, size_t size)
     return buffer;
 }
 
-static void write_host_file(const char *name, const char *text, const char *mode)
+static int write_host_file(const char *name, const char *text, const char *mode)
 {
     char path[4096];
     FILE *file = fopen(host_path(name, path, sizeof path), mode);
@@ -35,6 +36,7 @@ static void write_host_file(const char *name, const char *text, const char *mode
         fputs(text, file);
         fclose(file);
     }
+    return file != NULL;
 }
 
 static int64_t monotonic_ms(void)
@@ -71,7 +73,7 @@ int PostMessage(intptr_t window, uint32_t message, intptr_t wParam, intptr_t lPa
 {
     (void)window;
     if (message == WM_SYSCOMMAND && wParam == SC_MONITORPOWER)
-        write_host_file("display", lParam == 2 ? "off\n" : "on\n", "w");
+        return write_host_file("display", lParam == 2 ? "off\n" : "on\n", "w");
     return 1;
 }
 

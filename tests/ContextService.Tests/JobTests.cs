@@ -72,6 +72,15 @@ namespace ContextService.Tests
         }
 
         [Fact]
+        public void DisplayThatStaysOnStillLocks()
+        {
+            Directory.CreateDirectory(Path.Combine(Host, "display"));
+            StartAway(500);
+            WaitUntil(() => helper.Called("DoUserStandbyOrLock True"));
+            Assert.Equal(WalkAwayLock.LockingState.Locked, WalkAwayLock.GetInstance().sysLockingState);
+        }
+
+        [Fact]
         public void ReturningBeforeTheLockRestoresTheBrightness()
         {
             StartAway(60000);
@@ -149,6 +158,30 @@ namespace ContextService.Tests
             WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:clear"), 3000);
         }
 
+        /// <summary>
+        /// No lock on presence alone, on AC power, holding the request for a person present.
+        /// </summary>
+        private void HoldPresencePowerRequest()
+        {
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\n");
+            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":6,\"EstimatedRunTime\":71582788}]");
+            SensingManager.GetInstance().StartSensing();
+            UseSettings(f =>
+            {
+                f.lockFeatures.WALEnabled = false;
+                f.wakeFeatures.WOAEnabled = false;
+            });
+            WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:create"));
+        }
+
+        [Fact]
+        public void ProximityErrorClearsThePowerRequest()
+        {
+            HoldPresencePowerRequest();
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\nSENSOR_DATA_TYPE_PRESENCE_FUSION=unreadable\n");
+            WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:clear"));
+        }
+
         [Fact]
         public void LowBatteryClearsThePowerRequestWhenNotAllowedOnBattery()
         {
@@ -209,15 +242,7 @@ namespace ContextService.Tests
         [Fact]
         public void StandbyAfterTheFirstNotificationClearsThePowerRequest()
         {
-            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_HUMAN_PRESENCE=true\n");
-            WriteWmi("Win32_Battery", "[{\"BatteryStatus\":6,\"EstimatedRunTime\":71582788}]");
-            SensingManager.GetInstance().StartSensing();
-            UseSettings(f =>
-            {
-                f.lockFeatures.WALEnabled = false;
-                f.wakeFeatures.WOAEnabled = false;
-            });
-            WaitUntil(() => helper.Called("SendCommand urn:x-intel:context:command:powerrequest:create"));
+            HoldPresencePowerRequest();
             var powerNotificationManager = new PowerNotificationManager(new ContextService(new string[0]));
             powerNotificationManager.RegisterPowerNotifications();
             try

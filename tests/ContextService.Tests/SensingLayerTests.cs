@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using com.intel.context;
 using com.intel.context.error;
@@ -8,6 +9,7 @@ using com.intel.context.providermanager;
 using com.intel.context.providers;
 using com.intel.context.providers.battery;
 using com.intel.context.providers.proximity;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace ContextService.Tests
@@ -109,6 +111,47 @@ namespace ContextService.Tests
             Assert.Equal(80, proximity.PresenceConfidence);
             Assert.True(proximity.WakeCapable);
             Assert.True(((ProximityItem)listener.Items[0]).Proximity.HumanPresence);
+        }
+
+        [Fact]
+        public void ListenerAddedAfterTheLastOneLeftGetsTheRunningProvidersReadings()
+        {
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_PRESENCE_FUSION=1\n");
+            var sensing = new Sensing();
+            var first = new RecordingListener();
+            var second = new RecordingListener();
+            sensing.AddContextTypeListener(ContextType.PROXIMITY, first);
+            sensing.EnableSensing(ContextType.PROXIMITY, new ProximityOptions { ReportInterval = 100 });
+            WaitUntil(() => first.Items.Count == 1);
+            sensing.RemoveContextTypeListener(ContextType.PROXIMITY, first);
+            sensing.AddContextTypeListener(ContextType.PROXIMITY, second);
+            WriteSensor("HumanProximity", "SENSOR_DATA_TYPE_PRESENCE_FUSION=0\n");
+            WaitUntil(() => second.Items.Count == 1);
+            sensing.DisableSensing(ContextType.PROXIMITY);
+            sensing.RemoveContextTypeListener(ContextType.PROXIMITY, second);
+        }
+
+        [Fact]
+        public void ItemTimeKeepsItsUtcIsoFormOnAnyMachine()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+                TimeZoneInfo.ClearCachedData();
+                var item = new Item { ContextType = ContextType.PROXIMITY, DateTime = new DateTime(2026, 12, 14, 9, 5, 7, DateTimeKind.Utc) };
+                string json = JsonConvert.SerializeObject(item);
+                Assert.Contains("\"2026-12-14T09:05:07.000+00:00\"", json);
+                Assert.Equal(item.DateTime, JsonConvert.DeserializeObject<Item>(json).DateTime);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

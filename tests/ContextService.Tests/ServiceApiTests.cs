@@ -133,6 +133,8 @@ namespace ContextService.Tests
                 helperSensing.ConnectToService();
             }
             Assert.False(second.Called("StartProvider"));
+            helper.Close();
+            Assert.Same(second, HelperSensing.CallbackHelperHandle);
             second.Close();
             Assert.Null(HelperSensing.CallbackHelperHandle);
             SensingManager.GetInstance().DisableVoipProvider();

@@ -55,7 +55,7 @@ namespace ContextService.Listeners
                     sensingManager.DisableHumanApproachProvider();
                 }
                 else if (!humanApproachProviderEnabled && SensorStatus.ExternalMonitorWakeEnabled()
-                    && ((batteryOnAcPower && batteryFull) || remainingDischargeMinutes >= Settings.features.wakeFeatures.LowBatteryRemainingMinutesLimit))
+                    && (batteryOnAcPower || batteryFull || remainingDischargeMinutes >= Settings.features.wakeFeatures.LowBatteryRemainingMinutesLimit))
                 {
                     logger.Debug("Battery charging or remaining discharge time >= " + Settings.features.wakeFeatures.LowBatteryRemainingMinutesLimit + " minutes. Enabling HumanApproachProvider", null);
                     // A failure to enable is logged and swallowed so the listener keeps receiving

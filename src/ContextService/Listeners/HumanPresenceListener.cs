@@ -49,7 +49,11 @@ namespace ContextService.Listeners
                 {
                     ServiceDispatcher.Dispatch(proximityItem.Proximity, ServiceDispatcher.ContextType.PROXIMITY);
                 }
-                SensorStatus.CheckPresenceStatus(item);
+                // The lock state moves under the feature lock, as the lock timer moves it.
+                lock (SensingManager.FeatureLock)
+                {
+                    SensorStatus.CheckPresenceStatus(item);
+                }
             }
             catch(Exception e)
             {

@@ -28,10 +28,10 @@ namespace ContextService.NoLockOnPresence
         private readonly object featureLock = new object();
 
         /// <summary>
-        /// Created lazily by GetInstance without a lock, so two threads calling it first at the
-        /// same time could each build an instance.
+        /// Created lazily by GetInstance under instanceLock, so only one instance is ever built.
         /// </summary>
         private static NoLockOnPresenceController noLockOnPresenceController = null;
+        private static readonly object instanceLock = new object();
         internal bool featureEnabled = false;
         private Logger logger;
         private bool nlopPresenceEnabled;
@@ -63,16 +63,20 @@ namespace ContextService.NoLockOnPresence
 
         public static NoLockOnPresenceController GetInstance()
         {
-            if (noLockOnPresenceController == null)
+            lock (instanceLock)
             {
-                noLockOnPresenceController = new NoLockOnPresenceController();                
+                if (noLockOnPresenceController == null)
+                {
+                    noLockOnPresenceController = new NoLockOnPresenceController();
+                }
             }
             return noLockOnPresenceController;
         }
 
         /// <summary>
         /// Returns true if the feature is on afterwards, including when it was already on. Returns
-        /// false if the sensor reported an away error state or an exception was thrown.
+        /// false if the sensor reported an away error state, presence sensing could not be enabled
+        /// or an exception was thrown.
         /// </summary>
         internal Boolean EnableNoLockOnPresence()
         {
@@ -89,11 +93,13 @@ namespace ContextService.NoLockOnPresence
                         EnableHumanPresence();
                         EnableBatteryProvider();
 
-                        // The sensor error flag is checked after the providers start, so a failure
-                        // during enabling turns the feature back off.
-                        if (SensorStatus.IsInAwayErrorState)
+                        // The sensor error flag and the presence provider are checked after the
+                        // providers start, so a failure during enabling turns the feature back off.
+                        if (SensorStatus.IsInAwayErrorState || !nlopPresenceEnabled)
                         {
                             logger.Info("NLOP enabling failed!");
+                            DisableBatteryProvider();
+                            DisableHumanPresence();
                             featureEnabled = false;
                             return false;
                         }
@@ -239,6 +245,8 @@ namespace ContextService.NoLockOnPresence
             {
                 logger.Error("Enable NLOP human presence error");
                 logger.Debug(e.Message);
+                // No presence listener is left behind when the provider could not be enabled.
+                sensing?.RemoveContextTypeListener(ContextType.PROXIMITY, featureListener);
             }
         }
 
@@ -323,11 +331,11 @@ namespace ContextService.NoLockOnPresence
                     return false;
                 }
 
-                // The flag is checked outside the lock, so two presence readings arriving together
-                // could both get past it.
-                if (!powerRequestCreated)
+                // The flag is checked inside the lock, so of two presence readings arriving
+                // together only one gets past it.
+                lock (powerRequestLock)
                 {
-                    lock (powerRequestLock)
+                    if (!powerRequestCreated)
                     {
                         try
                         {
@@ -421,10 +429,8 @@ namespace ContextService.NoLockOnPresence
                             if (executionResult != null)
                             {
                                 var clearPowerRequestResult = JsonConvert.DeserializeObject<ClearPowerRequestResult>(executionResult?.ToString());
-                                // A result that is null but not missing goes to the else branch.
-                                // There, clearPowerRequestResult.completed throws, and the catch
-                                // returns false.
-                                if (clearPowerRequestResult != null && !clearPowerRequestResult.completed)
+                                // A result that is null but not missing counts as a failed clear.
+                                if (clearPowerRequestResult == null || !clearPowerRequestResult.completed)
                                 {
                                     Error err = new Error();
                                     err.ErrorType = ErrorType.DisableError;
@@ -498,8 +504,8 @@ namespace ContextService.NoLockOnPresence
         }
 
         /// <summary>
-        /// Turns the feature off without clearing the request or removing the providers. Unlike
-        /// DisableNoLockOnPresence, it does not take featureLock.
+        /// Turns the feature off as DisableNoLockOnPresence does, so a held request is cleared and
+        /// the providers are removed.
         /// </summary>
         internal void OnReceivingProximityError(ContextError contextError)
         {
@@ -516,7 +522,7 @@ namespace ContextService.NoLockOnPresence
             ServiceDispatcher.Dispatch(error, FeatureType.NOLOCKONPRESENCE);
             logger.Error(error.Description);
 
-            featureEnabled = false;
+            DisableNoLockOnPresence();
         }
     }
 }

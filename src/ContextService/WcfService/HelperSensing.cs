@@ -4,12 +4,13 @@ using ContextService.Dispatcher;
 using Newtonsoft.Json;
 using System;
 using System.ServiceModel;
+using System.Threading;
 
 namespace ContextService.WcfService
 {
     /// <summary>
     /// One shared instance serves all calls concurrently, and the callback handle is static, so the
-    /// most recent helper to connect replaces any earlier one.
+    /// most recent helper to connect replaces any earlier one, and only its channel clears it.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class HelperSensing : IHelperSensing
@@ -62,15 +63,15 @@ namespace ContextService.WcfService
         {
             logger.Debug("Helper Channel Faulted");
             // Clearing the handle stops further callbacks over a dead channel; a fresh
-            // ConnectToService sets it again.
-            CallbackHelperHandle = null;
+            // ConnectToService sets it again. A channel that a newer helper replaced clears nothing.
+            Interlocked.CompareExchange(ref CallbackHelperHandle, null, sender as IHelperSensingCallback);
         }
 
         //Handle Channel Closed
         private void Channel_Closed(Object sender, EventArgs e)
         {
             logger.Debug("Helper Channel Closed");
-            CallbackHelperHandle = null;
+            Interlocked.CompareExchange(ref CallbackHelperHandle, null, sender as IHelperSensingCallback);
         }
 
         public void OnError(object state)
@@ -82,9 +83,8 @@ namespace ContextService.WcfService
                 err.Description = state.ToString();
                 logger.Debug(err.Description);
 
-                // A message starting with the VOIP identifier gives index 0 and so goes to the
-                // non-VOIP branch, since the test is strictly greater than zero.
-                if (err.Description.IndexOf(ContextType.VOIP.Identifier) > 0)
+                // A message holding the VOIP identifier anywhere, at its start too, is a VOIP error.
+                if (err.Description.IndexOf(ContextType.VOIP.Identifier) >= 0)
                 {
                     logger.Info("VOIP provider could not be enabled");
                     logger.Debug("VOIP Error message:" + err.Description);

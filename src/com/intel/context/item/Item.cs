@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json;
 using System.Text;
 
@@ -12,13 +13,12 @@ namespace com.intel.context.item
             get
             {
                 // "+00:00" is appended without conversion, so DateTime must already hold UTC, as
-                // the constructor sets it.
-                return DateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff") + "+00:00";
+                // the constructor sets it. The invariant culture keeps the ISO form on any machine.
+                return DateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + "+00:00";
             }
 
-            // Parse applies the current culture, and an offset in the string is converted to local
-            // time, which the getter then labels "+00:00".
-            set { DateTime = System.DateTime.Parse(value); }
+            // An offset in the string is converted to UTC, which the getter labels "+00:00".
+            set { DateTime = System.DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal); }
         }
 
         [JsonProperty(PropertyName = "ms")]

@@ -23,21 +23,23 @@ namespace com.intel.context.providermanager
 
         
         private static ProviderManager _providerManager;
+        private static readonly Object instanceLock = new Object();
         private Dictionary<ContextType, int> providerCounter;
 
         private Object thisLock = new Object();
 
 
         /// <summary>
-        /// Lazy creation without a lock, so two threads calling this first at the same time can
-        /// each build an instance.
+        /// Lazy creation under instanceLock, so only one instance is ever built.
         /// </summary>
         public static ProviderManager GetInstance()
         {
-            if (_providerManager == null)
+            lock (instanceLock)
             {
-                _providerManager = new ProviderManager();
-               
+                if (_providerManager == null)
+                {
+                    _providerManager = new ProviderManager();
+                }
             }
 
             return _providerManager;
@@ -222,18 +224,24 @@ namespace com.intel.context.providermanager
 
         public void RemoveContextListeners(ContextType contextType, IContextListener listener)
         {
-            if (_providersListenersMap.ContainsKey(contextType))
+            lock (thisLock)
             {
-                ProviderListenerMap map = _providersListenersMap[contextType];
-                lock (map.ContextListener.ExternalListeners)
+                if (_providersListenersMap.ContainsKey(contextType))
                 {
-                    map.ContextListener.ExternalListeners.Remove(listener);
-                }
-                // Checked outside the list lock; removing the map leaves the provider running with
-                // a listener no longer reachable through the map.
-                if (map.ContextListener.ExternalListeners.Count == 0)
-                {
-                    _providersListenersMap.Remove(contextType);
+                    ProviderListenerMap map = _providersListenersMap[contextType];
+                    lock (map.ContextListener.ExternalListeners)
+                    {
+                        map.ContextListener.ExternalListeners.Remove(listener);
+                    }
+                    // The map stays while its provider runs, since the provider reports to this
+                    // map's listener.
+                    lock (providerCounter)
+                    {
+                        if (map.ContextListener.ExternalListeners.Count == 0 && !providerCounter.ContainsKey(contextType))
+                        {
+                            _providersListenersMap.Remove(contextType);
+                        }
+                    }
                 }
             }
         }
@@ -242,19 +250,22 @@ namespace com.intel.context.providermanager
         {
             // Clearing lists inside the loop is fine, since the dictionary itself is only cleared
             // after enumeration.
-            foreach (ContextType contextType in _providersListenersMap.Keys)
+            lock (thisLock)
             {
-                if (_providersListenersMap.ContainsKey(contextType))
+                foreach (ContextType contextType in _providersListenersMap.Keys)
                 {
-                    ProviderListenerMap map = _providersListenersMap[contextType];
-                    lock (map.ContextListener.ExternalListeners)
+                    if (_providersListenersMap.ContainsKey(contextType))
                     {
-                        map.ContextListener.ExternalListeners.Clear();
+                        ProviderListenerMap map = _providersListenersMap[contextType];
+                        lock (map.ContextListener.ExternalListeners)
+                        {
+                            map.ContextListener.ExternalListeners.Clear();
+                        }
                     }
-                }
 
+                }
+                _providersListenersMap.Clear();
             }
-            _providersListenersMap.Clear();
 
         }
     }

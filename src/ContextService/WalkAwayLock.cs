@@ -536,7 +536,7 @@ namespace ContextService
                 if (!displayOffTimer.Enabled)
                 {
                     logger.Info("Starting display timers");
-                    this.displayOffTimer.Interval = (double)displayRestoreInterval;
+                    this.displayOffTimer.Interval = displayRestoreInterval;
                     this.displayOffTimer.Elapsed += new ElapsedEventHandler(OnDisplayTimerElapsed);
                     this.displayOffTimer.AutoReset = false;
                     this.displayOffTimer.Enabled = true;

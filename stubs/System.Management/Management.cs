@@ -249,7 +249,7 @@ namespace System.Management
 
         private HashSet<string> Processes()
         {
-            return new HashSet<string>(HostClasses.Processes().Where(process => Equals(process.Properties["Name"], _name)).Select(process => (string)process.Properties["ProcessId"].ToString()));
+            return new HashSet<string>(HostClasses.Processes().Where(process => Equals(process.Properties["Name"], _name)).Select(process => process.Properties["ProcessId"].ToString()));
         }
 
         private void Poll(object state)

@@ -94,7 +94,7 @@ namespace Windows7.Sensors
                     bool flag;
                     double number;
                     report.Values[line.Substring(0, split).Trim()] = bool.TryParse(value, out flag) ? flag
-                        : double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? (object)number : value;
+                        : double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? number : value;
                 }
             }
             return report;

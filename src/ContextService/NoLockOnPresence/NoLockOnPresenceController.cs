@@ -9,7 +9,6 @@ using com.intel.context.item;
 using com.intel.context.providers;
 using com.intel.context.providers.battery;
 using com.intel.context.providers.proximity;
-using com.intel.context.providers.customwin7;
 using Newtonsoft.Json;
 using System;
 using Windows7.Sensors;
@@ -229,7 +228,7 @@ namespace ContextService.NoLockOnPresence
                         // Report interval in milliseconds, so presence is reported about once a
                         // second.
                         proximityOptions.ReportInterval = 1000;
-                        ((CustomSensorWin7Options)proximityOptions).SetSensitivity(SensorPropertyKeys.SENSOR_DATA_TYPE_HUMAN_PRESENCE, 1);
+                        proximityOptions.SetSensitivity(SensorPropertyKeys.SENSOR_DATA_TYPE_HUMAN_PRESENCE, 1);
 
                         sensing.AddContextTypeListener(ContextType.PROXIMITY, featureListener);
                         sensingManager.EnableProximityProvider(proximityOptions);

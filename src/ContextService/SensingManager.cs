@@ -58,12 +58,12 @@ namespace ContextService
 
         private void StartLyncProcessWatcher()
         {
-            int quieryInterval = 5;
+            int queryInterval = 5;
             string managementScope = @"\\.\root\CIMV2";
 
             // Matches lync.exe creation and deletion events, polled every 5 seconds, so a start or
             // exit can be seen up to that long after it happens.
-            this.lyncProcessWatcher = new ManagementEventWatcher(managementScope, ContextService.processManager.GetProcessQuery("lync.exe", quieryInterval));
+            this.lyncProcessWatcher = new ManagementEventWatcher(managementScope, ContextService.processManager.GetProcessQuery("lync.exe", queryInterval));
             this.lyncProcessWatcher.EventArrived += new EventArrivedEventHandler(LyncProcessChangedEvent);
             this.lyncProcessWatcher.Start();
             this.logger.Debug("Started Lync process watcher.");

@@ -88,9 +88,9 @@ namespace com.intel.context.providermanager
         {
             lock (thisLock)
             {
-                ProviderListenerMap providerMap = GetInitilizedProviderMap(contextType);
+                ProviderListenerMap providerMap = GetInitializedProviderMap(contextType);
                 // Throws KeyNotFoundException if the type has no registered provider;
-                // GetInitilizedProviderMap registers one only when it creates a new map.
+                // GetInitializedProviderMap registers one only when it creates a new map.
                 IProvider provider = ProviderRegistry[contextType];
 
                 if (null != listeners)
@@ -131,7 +131,7 @@ namespace com.intel.context.providermanager
         /// Returns the type's listener map, creating it on first use and registering a provider
         /// built from the type's ProviderClass if none was registered.
         /// </summary>
-        private ProviderListenerMap GetInitilizedProviderMap(ContextType contextType)
+        private ProviderListenerMap GetInitializedProviderMap(ContextType contextType)
         {
             lock (thisLock)
             {
@@ -146,15 +146,12 @@ namespace com.intel.context.providermanager
                 {
                     // Needs a ProviderClass with a public parameterless constructor; a null
                     // ProviderClass makes Activator throw.
-                    IProvider tmpproviderNoExplicitlyRegistered = (IProvider)Activator.CreateInstance(contextType.GetProviderType());
-                    Register(contextType, tmpproviderNoExplicitlyRegistered);
+                    Register(contextType, (IProvider)Activator.CreateInstance(contextType.GetProviderType()));
                 }
-
-                ContextListener listener = new ContextListener();
 
                 map = new ProviderListenerMap
                 {
-                    ContextListener = listener
+                    ContextListener = new ContextListener()
                 };
 
                 _providersListenersMap.Add(contextType, map);
@@ -214,7 +211,7 @@ namespace com.intel.context.providermanager
 
         public void AddContextListeners(ContextType contextType, IContextListener listener)
         {
-            ProviderListenerMap map = GetInitilizedProviderMap(contextType);
+            ProviderListenerMap map = GetInitializedProviderMap(contextType);
 
             lock (map.ContextListener.ExternalListeners)
             {

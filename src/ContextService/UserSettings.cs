@@ -32,7 +32,7 @@ namespace ContextService
         {
             logger.Debug("UserSettings:GetUserName: retrieve UserName of current session.");
 
-             String UserName = "";
+             String userName = "";
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
             {
@@ -42,37 +42,37 @@ namespace ContextService
                 {
                     // First throws when the query returns no rows; the catch then yields an empty
                     // name.
-                    UserName = (String)collection.Cast<ManagementBaseObject>().First()["UserName"];
+                    userName = (String)collection.Cast<ManagementBaseObject>().First()["UserName"];
 
-                    if (UserName != null)
+                    if (userName != null)
                     {
-                        logger.Debug("Raw Username: " + UserName);
+                        logger.Debug("Raw Username: " + userName);
                         // Only the part after the backslash is kept; "DOMAIN\alice" gives "alice",
                         // while a value with no backslash or more than one yields an empty name.
-                        String[] UserNameSplit = UserName.Split(new string[] { @"\" }, StringSplitOptions.RemoveEmptyEntries);
-                        UserName = "";
-                        if (UserNameSplit.Count() == 2)
+                        String[] userNameSplit = userName.Split(new string[] { @"\" }, StringSplitOptions.RemoveEmptyEntries);
+                        userName = "";
+                        if (userNameSplit.Count() == 2)
                         {
-                            UserName = UserNameSplit[1];
+                            userName = userNameSplit[1];
                         }
 
-                        logger.Debug("UserName: " + UserName);
+                        logger.Debug("UserName: " + userName);
                     }
                     else
                     {
                         logger.Debug("Cannot find UserName and defaulted to blank");
-                        UserName = "";
+                        userName = "";
                     }
                 }
                 catch (Exception e)
                 {
                     logger.Debug("An exception occurred. Unable to get user name.");
                     logger.Debug(e.Message);
-                    UserName = "";
+                    userName = "";
                 }
             }
 
-            return UserName;
+            return userName;
         }
 
         /// <summary>

@@ -17,9 +17,9 @@ namespace ContextService.Listeners
         /// [0, 180] accepts an angle of 90. The search stops at the first match but counts every
         /// valid range it checked.
         /// </summary>
-        private void SearchValidHingeAngleRangeList(System.Collections.Generic.List<System.Collections.Generic.List<int>> ValidHingeAngleRangeList, int hingeAngle, ref bool hingeAngleInRange, ref int countOfValidRanges)
+        private void SearchValidHingeAngleRangeList(System.Collections.Generic.List<System.Collections.Generic.List<int>> validHingeAngleRangeList, int hingeAngle, ref bool hingeAngleInRange, ref int countOfValidRanges)
         {
-            foreach (System.Collections.Generic.List<int> range in ValidHingeAngleRangeList)
+            foreach (System.Collections.Generic.List<int> range in validHingeAngleRangeList)
             {
                 //make sure the range has 2 values - 0 - min and 1 - max
                 if (range.Count == 2)
@@ -70,16 +70,16 @@ namespace ContextService.Listeners
             var lidModeIsValid = false;
             int countOfValidRanges = 0;
 
-            HingeItem HingeItem = (HingeItem)item;
+            HingeItem hingeItem = (HingeItem)item;
 
-            logger.Debug("HINGE ITEM", HingeItem);
+            logger.Debug("HINGE ITEM", hingeItem);
 
             var sensingManager = SensingManager.GetInstance();
             if (sensingManager.IsNearFeatureEnabled())
             {
                 logger.Debug("Near is enabled so checking wake settings");
                 logger.Debug("Count of ValidHingeAngleRangeList = " + Settings.features.wakeFeatures.ValidHingeAngleRangeList.Count);
-                SearchValidHingeAngleRangeList(Settings.features.wakeFeatures.ValidHingeAngleRangeList, HingeItem.Hinge.HingeAngle, ref lidModeIsValid, ref countOfValidRanges);  
+                SearchValidHingeAngleRangeList(Settings.features.wakeFeatures.ValidHingeAngleRangeList, hingeItem.Hinge.HingeAngle, ref lidModeIsValid, ref countOfValidRanges);  
             }
             // Both lists are searched into the same flags, so a match in either list is enough.
             // The lid is rejected only if there are some valid ranges and none of them match.
@@ -87,7 +87,7 @@ namespace ContextService.Listeners
             {
                 logger.Debug("Walk Away Lock is enabled so checking lock settings");
                 logger.Debug("Count of ValidHingeAngleRangeList = " + Settings.features.lockFeatures.ValidHingeAngleRangeList.Count);
-                SearchValidHingeAngleRangeList(Settings.features.lockFeatures.ValidHingeAngleRangeList, HingeItem.Hinge.HingeAngle, ref lidModeIsValid, ref countOfValidRanges);
+                SearchValidHingeAngleRangeList(Settings.features.lockFeatures.ValidHingeAngleRangeList, hingeItem.Hinge.HingeAngle, ref lidModeIsValid, ref countOfValidRanges);
             }
 
             //if ValidHingeAngleRangeList is empty, accept anything

@@ -102,7 +102,20 @@ namespace ContextService.Tests
             SensingManager.GetInstance().StopSensing();
             Thread.Sleep(100);
             WalkAwayLock.GetInstance().Reset();
-            Directory.Delete(Host, true);
+            // The display restore timer of an earlier test's lock may still write into the folder
+            // while it is deleted.
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    Directory.Delete(Host, true);
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
     }
 
